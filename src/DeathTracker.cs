@@ -21,9 +21,11 @@ namespace GTAVScript
     public class DeathTracker : GTA.Script
     {
         // === CONFIGURATION ===
-        private const string ConfigFilePath = @"scripts\key.txt";
+        // The two paths that File.Exists checks use '/', which Windows accepts too and which Mono's
+        // File.Exists finds where a '\' path is not mapped, even with MONO_IOMAP=all.
+        private const string ConfigFilePath = @"scripts/key.txt";
         private const string LogFilePath = @"scripts\dorvetor_logs.txt";
-        private const string ServerUrl = "https://stream-tracker.example";
+        private string ServerUrl = "https://stream-tracker.example";
         private const string CurrentVersion = "1.0.7";
         // === END CONFIGURATION ===
 
@@ -85,7 +87,7 @@ namespace GTAVScript
         private enum TeleportState { Idle, Pending, WaitingUnpause, Executing, Cooldown }
         private TeleportState tpState = TeleportState.Idle;
         private DateTime tpStateChangedUtc = DateTime.MinValue;
-        private const string ConfigScriptPath = @"scripts\config.txt"; // Fichier de config final
+        private const string ConfigScriptPath = @"scripts/config.txt"; // Fichier de config final
         private int tpDelaySeconds = 2;              // 2 secondes par défaut (Ajustable)
         private Vector3 currentTpDestination = Vector3.Zero;
 
@@ -299,9 +301,11 @@ namespace GTAVScript
                     else if (key == "SubBonusKey") Enum.TryParse(val, out subBonusKey);
                     else if (key == "AddTimerKey") Enum.TryParse(val, out addTimerKey);
                     else if (key == "ToggleDuoKey") Enum.TryParse(val, out toggleDuoKey);
+                    else if (key == "ToggleDuoModeKey") Enum.TryParse(val, out toggleDuoModeKey);
                     else if (key == "LocalWinGoal2") int.TryParse(val, out localWinGoal2);
                     else if (key == "WinPositiveColor2") winPositiveColor2 = val;
                     else if (key == "WinLabel2") winLabel2 = val;
+                    else if (key == "ServerUrl") ServerUrl = val;
                 }
             }
             catch (Exception ex) { LogErrorToFile(ex); }
@@ -346,10 +350,10 @@ namespace GTAVScript
         private bool isMenuOpen = false;
         private int menuIndex = 0;
         /// <summary>
-        /// The default shares F8 with RemoveTimeKey. The menu check runs first in OnKeyUp, so with
-        /// defaults F8 toggles the menu.
+        /// The default is F5, a key no other default uses. The menu check runs first in OnKeyUp,
+        /// so a key shared with another setting only toggles the menu.
         /// </summary>
-        private Keys menuKey = Keys.F8;
+        private Keys menuKey = Keys.F5;
 
         private void TriggerBonus()
         {
