@@ -21,8 +21,8 @@ namespace GTAVScript
     public class DeathTracker : GTA.Script
     {
         // === CONFIGURATION ===
-        // The two paths that File.Exists checks use '/', which Windows accepts too and which Mono's
-        // File.Exists finds where a '\' path is not mapped, even with MONO_IOMAP=all.
+        // key.txt and config.txt, which File.Exists checks, use '/': Windows takes it too, and
+        // Mono's File.Exists does not map a '\' even with MONO_IOMAP=all.
         private const string ConfigFilePath = @"scripts/key.txt";
         private const string LogFilePath = @"scripts\dorvetor_logs.txt";
         private string ServerUrl = "https://stream-tracker.example";
