@@ -291,9 +291,9 @@ namespace GTAVScript
                     else if (key == "MenuKey") Enum.TryParse(val, out menuKey);
                     else if (key == "WinPositiveColor") winPositiveColor = val;
                     else if (key == "WinLabel") winLabel = val;
-                    else if (key == "ShowSoloSpeed") bool.TryParse(val, out showSpeed);
-                    else if (key == "ShowSoloChiliad") bool.TryParse(val, out showChiliad);
-                    else if (key == "ShowLocalDeaths") bool.TryParse(val, out showLocalDeaths);
+                    else if (key == "ShowSoloSpeed") bool.TryParse(val.ToUpper() == "OUI" ? "true" : val, out showSpeed);
+                    else if (key == "ShowSoloChiliad") bool.TryParse(val.ToUpper() == "OUI" ? "true" : val, out showChiliad);
+                    else if (key == "ShowLocalDeaths") bool.TryParse(val.ToUpper() == "OUI" ? "true" : val, out showLocalDeaths);
                     else if (key == "DeathsColor") deathsColor = val;
                     else if (key == "BonusMultiplierStep") int.TryParse(val, out bonusMultiplierStep);
                     else if (key == "BonusDurationSeconds") int.TryParse(val, out bonusDurationSeconds);
@@ -538,7 +538,9 @@ namespace GTAVScript
                 if (isLocalChiliadTimerActive) DrawLocalChiliadTimer();
                 
                 // Dessiner le menu admin s'il est ouvert
-                if (isMenuOpen) DrawAdminMenu();
+                // DISABLE_ALL_CONTROL_ACTIONS holds for one frame, so it is called on every frame
+                // that the menu stays open.
+                if (isMenuOpen) { Function.Call(Hash.DISABLE_ALL_CONTROL_ACTIONS, 0); DrawAdminMenu(); }
             }
             catch (Exception ex) { LogErrorToFile(ex); }
         }
@@ -883,14 +885,21 @@ namespace GTAVScript
                         lastDurationFetchUtc = DateTime.UtcNow;
                         FireAndForget(async () => {
                             int? dur = await FetchTimerDuration();
-                            if (dur.HasValue && dur.Value > 0 && zoneTpTriggerUtc == DateTime.MaxValue)
+                            if (dur.HasValue && dur.Value > 0)
                             {
-                                // This undoes the +1 added in FetchTimerDuration, so the countdown
-                                // equals the server value. A returned 13 means a 12 s delay, and a
-                                // returned 1 means an immediate trigger.
-                                int delaySeconds = Math.Max(0, dur.Value - 1);
-                                zoneTpTriggerUtc = DateTime.UtcNow.AddSeconds(delaySeconds);
-                                UI.Notification.PostTicker($"~y~Timer synchronisé : TP dans {delaySeconds}s", false, false);
+                                // As in the prison path, the trigger is armed from the queue that
+                                // OnTick drains on the game's script thread, not on this pool thread.
+                                _mainThreadActions.Enqueue(new Action(() => {
+                                    if (zoneTpTriggerUtc == DateTime.MaxValue)
+                                    {
+                                        // This undoes the +1 added in FetchTimerDuration, so the
+                                        // countdown equals the server value. A returned 13 means a
+                                        // 12 s delay, and a returned 1 means an immediate trigger.
+                                        int delaySeconds = Math.Max(0, dur.Value - 1);
+                                        zoneTpTriggerUtc = DateTime.UtcNow.AddSeconds(delaySeconds);
+                                        UI.Notification.PostTicker($"~y~Timer synchronisé : TP dans {delaySeconds}s", false, false);
+                                    }
+                                }));
                             }
                         });
                     }

@@ -122,6 +122,7 @@ namespace GTA.Native
                 case Hash.TASK_PLAY_ANIM: ((Ped)args[0]).Animation = args[1] + "/" + args[2]; break;
                 case Hash.IS_ENTITY_PLAYING_ANIM: result = ((Ped)args[0]).Animation == args[1] + "/" + args[2]; break;
                 case Hash.TASK_LEAVE_VEHICLE: ((Ped)args[0]).CurrentVehicle = null; break;
+                case Hash.DISABLE_ALL_CONTROL_ACTIONS: Host.ControlsDisabled = true; break;
                 case Hash.CLEAR_PLAYER_WANTED_LEVEL: ((Player)args[0]).WantedLevel = 0; break;
             }
             return result == null ? default(T) : (T)result;

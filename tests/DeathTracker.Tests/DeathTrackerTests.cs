@@ -293,6 +293,10 @@ namespace DeathTracker.Tests
             Start();
             Game.IsPaused = true;
             Ped.Position = Summit;
+            // The server's timer arms the teleport on a tick, not on the thread that read it.
+            Assert.True(Until(() => Count("clientData") == 2));
+            Thread.Sleep(500);
+            Assert.False(Ticker("Timer synchronisé"));
             Assert.True(Until(() => Ticker("~r~Temps écoulé ! Téléportation...")));
             Assert.True(Ticker("~y~Timer synchronisé : TP dans 1s"));
             Assert.True(Got("POST /api/log-zone {\"token\":\"test-token\",\"message\":\"entré\"}"));
@@ -398,6 +402,7 @@ namespace DeathTracker.Tests
             Assert.Contains("0.7 DORVETOR ADMIN", Host.Texts);
             Assert.Equal(18 + 16, Host.Texts.Count(t => t.StartsWith("0.35 ")));
             Assert.Contains("0.35 < 7 (ENTREE) >", Host.Texts);
+            Assert.True(Host.ControlsDisabled);
             Assert.Contains("1.2 ~w~WIN : ~g~7/30", Host.Texts);
         }
 
@@ -445,8 +450,8 @@ namespace DeathTracker.Tests
         public void Job17_ErrorsAreAppendedToTheLogAndTheGameGoesOn()
         {
             Start();
-            Assert.True(Until(() => File.Exists("scripts/dorvetor_logs.txt")));
-            Assert.Contains("HttpRequestException", File.ReadAllText("scripts/dorvetor_logs.txt"));
+            // Read until the append has written the whole entry; a read during the append can fail.
+            Assert.True(Until(() => { try { return File.ReadAllText("scripts/dorvetor_logs.txt").Contains("HttpRequestException"); } catch (IOException) { return false; } }));
             Assert.Contains("MORT: ~w~0", Frame());
         }
 
