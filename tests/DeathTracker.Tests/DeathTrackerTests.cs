@@ -98,7 +98,7 @@ namespace DeathTracker.Tests
         private static void Run(double seconds) => Until(() => false, seconds);
 
         [Fact]
-        public void Job01_FirstStartWritesTheFilesAndAKeyMakesTheHudDraw()
+        public void FirstStartWritesTheFilesAndAKeyMakesTheHudDraw()
         {
             Host.Load(new[] { typeof(GTAVScript.DeathTracker).Assembly });
             Assert.Equal("Key:", File.ReadAllText("scripts/key.txt"));
@@ -113,7 +113,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job02_SettingsTakeEffectAndShiftRReloadsThem()
+        public void SettingsTakeEffectAndShiftRReloadsThem()
         {
             Start("ShowSpeed=false", "DeathsColor=Blue", "UseLocalMode=true", "LocalWinGoal=5", "WinLabel=KILLS",
                 "WinPositiveColor=Purple", "AddWin1Key=D1", "ToggleDuoModeKey=F2");
@@ -133,7 +133,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job03_UpdateCheckSendsTheVersionAndShowsNothingWithoutANewerOne()
+        public void UpdateCheckSendsTheVersionAndShowsNothingWithoutANewerOne()
         {
             Serve();
             Start();
@@ -144,7 +144,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job04_EachDeathIsCountedOncePostedAndLogged()
+        public void EachDeathIsCountedOncePostedAndLogged()
         {
             Serve();
             Start();
@@ -161,7 +161,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job05_MovingPostsThePlayerStatus()
+        public void MovingPostsThePlayerStatus()
         {
             Serve();
             Start();
@@ -195,7 +195,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job06_AnExpiredKeyIgnoresEveryKey()
+        public void AnExpiredKeyIgnoresEveryKey()
         {
             Serve();
             Start();
@@ -207,7 +207,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job07_StayingOnTheSummitGivesTheMultipliedWinAndTeleportsToTheAirport()
+        public void StayingOnTheSummitGivesTheMultipliedWinAndTeleportsToTheAirport()
         {
             Start("UseLocalMode=true");
             // The admin menu's row "Temps Zone" brought from 12 s down to 2 s.
@@ -237,7 +237,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job08_PrisonStartsExtendsShortensPullsBackAndReleasesToTheSavedPosition()
+        public void PrisonStartsExtendsShortensPullsBackAndReleasesToTheSavedPosition()
         {
             Start("AdjustSeconds=2");
             var start = new Vector3(100, 100, 10);
@@ -271,7 +271,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job09_DanceLeavesTheVehicleStacksItsTimeAndEnds()
+        public void DanceLeavesTheVehicleStacksItsTimeAndEnds()
         {
             Start("DanceDuration=1");
             Ped.CurrentVehicle = new Vehicle();
@@ -287,7 +287,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job10_TeleportWaitsWhilePausedThenLogsAndClearsThePoliceTheTickAfter()
+        public void TeleportWaitsWhilePausedThenLogsAndClearsThePoliceTheTickAfter()
         {
             Serve(1);
             Start();
@@ -312,7 +312,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job11_SoloHudShowsSpeedSummitAndDeathsAndHidesWhatIsToggledOff()
+        public void SoloHudShowsSpeedSummitAndDeathsAndHidesWhatIsToggledOff()
         {
             Start();
             Ped.Velocity = new Vector3(25, 0, 0);
@@ -322,7 +322,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job12_LocalWinCounterCountsAndF12GivesTheWinAndTeleports()
+        public void LocalWinCounterCountsAndF12GivesTheWinAndTeleports()
         {
             Start();
             Press(Keys.F10, Keys.O, Keys.U, Keys.U);
@@ -349,7 +349,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job13_BonusStacksMultipliesKeyWinsAndStepsDownToItsEnd()
+        public void BonusStacksMultipliesKeyWinsAndStepsDownToItsEnd()
         {
             Start("UseLocalMode=true");
             Press(Keys.F11, Keys.F11);
@@ -381,7 +381,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job14_DuoDrawsBothCountersWithTheActiveOneLarge()
+        public void DuoDrawsBothCountersWithTheActiveOneLarge()
         {
             Start("UseLocalMode=true", "WinLabel2=J2", "LocalWinGoal2=10");
             Press(Keys.U, Keys.F6, Keys.F3, Keys.U, Keys.U);
@@ -392,7 +392,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job15_AdminMenuDrawsItsRowsAndTakesATypedWinCount()
+        public void AdminMenuDrawsItsRowsAndTakesATypedWinCount()
         {
             Start("UseLocalMode=true");
             Press(Keys.F5, Keys.Down, Keys.Down);
@@ -432,7 +432,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job16_AbortStopsDrawingAndPosting()
+        public void AbortStopsDrawingAndPosting()
         {
             Serve();
             Start();
@@ -447,7 +447,7 @@ namespace DeathTracker.Tests
         }
 
         [Fact]
-        public void Job17_ErrorsAreAppendedToTheLogAndTheGameGoesOn()
+        public void ErrorsAreAppendedToTheLogAndTheGameGoesOn()
         {
             Start();
             // Read until the append has written the whole entry; a read during the append can fail.
