@@ -23,7 +23,7 @@ namespace GTAVScript
         // === CONFIGURATION ===
         // key.txt and config.txt, which File.Exists checks, use '/': Windows takes it too, and
         // Mono's File.Exists does not map a '\' even with MONO_IOMAP=all.
-        private const string ConfigFilePath = @"scripts/key.txt";
+        private const string TokenFilePath = @"scripts/key.txt";
         private const string LogFilePath = @"scripts\dorvetor_logs.txt";
         private string ServerUrl = "https://stream-tracker.example";
         private const string CurrentVersion = "1.0.7";
@@ -390,14 +390,14 @@ namespace GTAVScript
         {
             try
             {
-                if (!File.Exists(ConfigFilePath))
+                if (!File.Exists(TokenFilePath))
                 {
                     // The file is created holding just the label, and null is returned. OnTick
                     // then stops early until a key follows "Key:".
-                    File.WriteAllText(ConfigFilePath, "Key:");
+                    File.WriteAllText(TokenFilePath, "Key:");
                     return null;
                 }
-                string content = File.ReadAllText(ConfigFilePath);
+                string content = File.ReadAllText(TokenFilePath);
                 // The first non-empty piece after splitting on "Key:" is the token. A file holding
                 // only "Key:" yields no pieces and so null.
                 string[] tokens = content.Split(new[] { "Key:" }, StringSplitOptions.RemoveEmptyEntries);
