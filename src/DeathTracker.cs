@@ -1452,19 +1452,18 @@ namespace GTAVScript
                         ResetZoneState(); 
 
                         // 2. On donne la Win(s)
-                        int winValue = add;
-                        CurrentDuoWins += winValue;
+                        CurrentDuoWins += add;
                         
                         // 3. On initie le départ instantané
-                        var playerAdd = GTA.Game.Player.Character;
-                        if (playerAdd != null && playerAdd.Exists())
+                        var player = GTA.Game.Player.Character;
+                        if (player != null && player.Exists())
                         {
                             // This only queues the teleport; the state machine performs it on a
                             // later tick.
                             SetTpState(TeleportState.Pending, airportPosition);
                         }
 
-                        UI.Notification.PostTicker($"~g~WIN VALIDÉE ! ~w~(+{winValue} Win + TP)", false, false);
+                        UI.Notification.PostTicker($"~g~WIN VALIDÉE ! ~w~(+{add} Win + TP)", false, false);
                     }
                 }
             }
