@@ -889,7 +889,7 @@ namespace GTAVScript
                             {
                                 // As in the prison path, the trigger is armed from the queue that
                                 // OnTick drains on the game's script thread, not on this pool thread.
-                                _mainThreadActions.Enqueue(new Action(() => {
+                                _mainThreadActions.Enqueue(() => {
                                     if (zoneTpTriggerUtc == DateTime.MaxValue)
                                     {
                                         // This undoes the +1 added in FetchTimerDuration, so the
@@ -899,7 +899,7 @@ namespace GTAVScript
                                         zoneTpTriggerUtc = DateTime.UtcNow.AddSeconds(delaySeconds);
                                         UI.Notification.PostTicker($"~y~Timer synchronisé : TP dans {delaySeconds}s", false, false);
                                     }
-                                }));
+                                });
                             }
                         });
                     }
@@ -1088,7 +1088,7 @@ namespace GTAVScript
                                     // The callback runs on a pool thread, so the change to the
                                     // sentence end time is queued here. OnTick drains the queue at
                                     // the top of the next frame, on the game's script thread.
-                                    _mainThreadActions.Enqueue(new Action(() => {
+                                    _mainThreadActions.Enqueue(() => {
                                         // On ne réinitialise le compteur de fin que s'il n'a pas déjà été armé par le F7/F8
                                         if (prisonTpTriggerUtc == DateTime.MaxValue)
                                         {
@@ -1099,7 +1099,7 @@ namespace GTAVScript
                                             int delaySeconds = Math.Max(0, serverTime.Value - 1);
                                             prisonTpTriggerUtc = DateTime.UtcNow.AddSeconds(delaySeconds);
                                         }
-                                    }));
+                                    });
                                 }
                             });
                         }
