@@ -618,7 +618,7 @@ namespace GTAVScript
                 
                 // === CONFIGURATION ALIGNEMENT ===
                 // Centre horizontal (en pourcentage) de la zone du texte Bonus
-                float rightZoneCenterX = 0.5f; // 0.0 = Bord Gauche, 0.5 = Centre, 1.0 = Bord Droit
+                float bonusPanelCenterX = 0.5f; // 0.0 = Bord Gauche, 0.5 = Centre, 1.0 = Bord Droit
                 
                 // Coter verticale du centre de la DERNIERE ligne de texte (Top)
                 float winMonitorY = 0.08f; // 8% du haut de l'écran
@@ -640,7 +640,7 @@ namespace GTAVScript
                 }
                 else
                 {
-                    float duoLeftCenterX = 0.82f;
+                    float duoSideCounterX = 0.82f;
                     string c1 = GetDuoColorCode(localWins, winPositiveColor);
                     string wt1 = localWins > localWinGoal ? $"{localWins - localWinGoal}" : $"{localWins}";
                     string content1 = localWins > localWinGoal ? $"~w~{winLabel} : {c1}{localWinGoal}(+{wt1})/{localWinGoal}" : $"~w~{winLabel} : {c1}{wt1}/{localWinGoal}";
@@ -655,14 +655,14 @@ namespace GTAVScript
                     {
                         var w1 = new TextElement(content1, new System.Drawing.PointF(640, (winMonitorY - 0.025f) * screenH), 1.2f, System.Drawing.Color.White, GTA.UI.Font.Pricedown, Alignment.Center, true, true);
                         w1.Draw();
-                        var w2 = new TextElement(content2, new System.Drawing.PointF(duoLeftCenterX * screenW, (winMonitorY - 0.02f) * screenH), 0.6f, System.Drawing.Color.FromArgb(120, 255, 255, 255), GTA.UI.Font.Pricedown, Alignment.Left, true, true);
+                        var w2 = new TextElement(content2, new System.Drawing.PointF(duoSideCounterX * screenW, (winMonitorY - 0.02f) * screenH), 0.6f, System.Drawing.Color.FromArgb(120, 255, 255, 255), GTA.UI.Font.Pricedown, Alignment.Left, true, true);
                         w2.Draw();
                     }
                     else
                     {
                         var w2 = new TextElement(content2, new System.Drawing.PointF(640, (winMonitorY - 0.025f) * screenH), 1.2f, System.Drawing.Color.White, GTA.UI.Font.Pricedown, Alignment.Center, true, true);
                         w2.Draw();
-                        var w1 = new TextElement(content1, new System.Drawing.PointF(duoLeftCenterX * screenW, (winMonitorY - 0.02f) * screenH), 0.6f, System.Drawing.Color.FromArgb(120, 255, 255, 255), GTA.UI.Font.Pricedown, Alignment.Left, true, true);
+                        var w1 = new TextElement(content1, new System.Drawing.PointF(duoSideCounterX * screenW, (winMonitorY - 0.02f) * screenH), 0.6f, System.Drawing.Color.FromArgb(120, 255, 255, 255), GTA.UI.Font.Pricedown, Alignment.Left, true, true);
                         w1.Draw();
                     }
                 }
@@ -678,8 +678,8 @@ namespace GTAVScript
                         float valY = winMonitorY + 0.065f;   // Ligne des chiffres
 
                         // Positionnement horizontal symétrique 
-                        float leftColumnX = rightZoneCenterX - 0.06f;
-                        float rightColumnX = rightZoneCenterX + 0.06f;
+                        float leftColumnX = bonusPanelCenterX - 0.06f;
+                        float rightColumnX = bonusPanelCenterX + 0.06f;
 
                         // Affichage des labels (Taille 0.25)
                         var labelLeft = new TextElement("MULTIPLICATEUR", new System.Drawing.PointF(leftColumnX * screenW, labelY * screenH), 0.25f, System.Drawing.Color.White, GTA.UI.Font.ChaletComprimeCologne, Alignment.Center, true, true);
