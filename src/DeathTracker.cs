@@ -1565,9 +1565,9 @@ namespace GTAVScript
                     if (data?.timer?.duration == null) return null;
 
                     int baseVal = 0;
-                    // Json.NET hands back whole JSON numbers as long, so the long branch is the
-                    // usual path. The int and string branches cover other payload shapes, and any
-                    // other type yields null.
+                    // Through dynamic, Json.NET hands back the number as a JValue, so the usual
+                    // path is the string branch, which parses its text. A value that is not a
+                    // whole number yields null.
                     if (data.timer.duration is long) baseVal = (int)(long)data.timer.duration;
                     else if (data.timer.duration is int) baseVal = (int)data.timer.duration;
                     else if (int.TryParse(data.timer.duration.ToString(), out int parsed)) baseVal = parsed;
